@@ -1,0 +1,11 @@
+namespace AuraVSCommunications
+{
+    /// <summary>
+    /// State of the socket when a packet, or the end of the connection, was received.
+    /// </summary>
+    public struct NetworkStatus
+    {
+        public bool WasErrorEncountered;
+        public bool IsSocketConnected;
+    }
+}
