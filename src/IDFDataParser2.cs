@@ -79,10 +79,12 @@ namespace AuraVSCommunications
 			}
 			catch (FormatException fe)
 			{
+				SetInvalid(dta);
                 throw new IDFParseException("Corrupt IDF string encountered: Format Exception", fe);
 			}
 			catch (OverflowException oe)
 			{
+				SetInvalid(dta);
                 throw new IDFParseException("Corrupt IDF string encountered: Overflow Exception", oe);
 			}
 		}
