@@ -51,15 +51,17 @@ namespace AuraVSCommunications
         {
             log.WriteDebugLine("Server starting connection.");
 
-            // Waits for the first 4 bytes with the accept, which name the connecting application.
-            serverSock.BeginAccept(4,
+            // Reads the first block of up to 4 bytes after the accept, which name the connecting
+            // application. (Mono's BeginAccept with a receive size completes only once per socket.)
+            serverSock.BeginAccept(
                 async =>
                 {
                     try
                     {
                         log.WriteDebugLine("Client socket accepted");
-                        byte[] bytes;
-                        Socket socket = serverSock.EndAccept(out bytes, async);
+                        byte[] bytes = new byte[4];
+                        Socket socket = serverSock.EndAccept(async);
+                        Array.Resize(ref bytes, socket.Receive(bytes));
 
                         if (bytes.Length == 4)
                         {
