@@ -121,7 +121,7 @@ namespace AuraVSCommunications
                     return;
                 }
 
-                string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+                string programFilesX86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                 string commDllPath = System.IO.Path.Combine(programFilesX86, "Torranor Energy Suite", "Communications.dll");
                 var commAssembly = Assembly.LoadFile(commDllPath);
                 // The major version of the loaded component chooses both construction and the data
@@ -310,6 +310,7 @@ namespace AuraVSCommunications
 
         private void HandleMessage(AuraVSPacket packet)
         {
+            MessageHelpers.ConvertPacketToMessage(packet, out _lastMessage);
             if (_rawDataReceived != null)
             {
                 // The raw callback receives only the message name, never the packet data.
