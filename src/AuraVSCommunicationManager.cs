@@ -22,9 +22,12 @@ namespace AuraVSCommunications
             stream = new NetworkStream(socket, ownsSocket);
         }
 
+        /// <summary>
+        /// True after Dispose, and once the connection has ended.
+        /// </summary>
         public bool HasCommunicationsBeenShutDown
         {
-            get { return shutDown; }
+            get { return shutDown || !connected; }
         }
 
         public bool IsConnected()

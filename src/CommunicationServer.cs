@@ -128,8 +128,7 @@ namespace AuraVSCommunications
 
         private void Disconnect(AuraVSApplications application)
         {
-            // Throws if the application is no longer present, for example after
-            // ReceivePacketAsyncCallback removed it.
+            // Throws if the application is no longer present.
             communicationMgrs[application].Dispose();
             communicationMgrs.Remove(application);
             disconnectionTimers[application].Change(-1, -1);
@@ -171,8 +170,8 @@ namespace AuraVSCommunications
                 }
                 else
                 {
-                    // Only the manager is removed here; the timer stays until it fires.
-                    communicationMgrs.Remove(application);
+                    // The closed connection is disconnected at once, its timer with it.
+                    Disconnect(application);
                 }
             }
         }

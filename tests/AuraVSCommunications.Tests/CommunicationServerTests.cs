@@ -183,14 +183,12 @@ namespace AuraVSCommunications.Tests
         }
 
         [Fact]
-        public void ClosedClientIsNotConnectedAndShutdownRefusesClients()
+        public void ClosedClientIsDisconnectedCanReconnectAndShutdownRefusesClients()
         {
             Connect(AuraVSApplications.IES_AuraGraph).Dispose();
-            for (int i = 0; i < 50 && server.IsClientConnected(AuraVSApplications.IES_AuraGraph); i++)
-            {
-                Thread.Sleep(100);
-            }
+            Assert.Equal(AuraVSApplications.IES_AuraGraph, Next(disconnected));
             Assert.False(server.IsClientConnected(AuraVSApplications.IES_AuraGraph));
+            Connect(AuraVSApplications.IES_AuraGraph).Dispose();
 
             server.Shutdown();
             Assert.Throws<SocketException>(() => Open(BitConverter.GetBytes((int)AuraVSApplications.IES_AuraGraph)));
