@@ -122,6 +122,15 @@ namespace AuraVSCommunications
                     catch (Exception e)
                     {
                         log.WriteDebugLine("Server encountered an error while connecting. " + Environment.NewLine + e.ToString());
+                        // One failed client does not stop the server accepting others.
+                        try
+                        {
+                            StartConnection();
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                            // server must have been disposed
+                        }
                     }
                 }, null);
         }

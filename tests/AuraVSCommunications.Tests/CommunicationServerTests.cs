@@ -109,6 +109,17 @@ namespace AuraVSCommunications.Tests
         }
 
         [Fact]
+        public void AcceptingGoesOnAfterAConnectedHandlerThrows()
+        {
+            server.ClientConnectedEvent += application => { throw new InvalidOperationException(); };
+            using (Connect(AuraVSApplications.IES_AuraVid))
+            using (Connect(AuraVSApplications.IES_AuraSim))
+            {
+                Assert.True(server.IsClientConnected(AuraVSApplications.IES_AuraSim));
+            }
+        }
+
+        [Fact]
         public void PacketsInArriveInOrderAndKeepAliveIsConsumed()
         {
             using (var socket = Open(BitConverter.GetBytes((int)AuraVSApplications.IES_AuraWave)))
