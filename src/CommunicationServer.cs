@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -13,10 +14,11 @@ namespace AuraVSCommunications
     public class CommunicationServer : IDisposable
     {
         private Socket serverSock;
-        private Dictionary<AuraVSApplications, AuraVSCommunicationManager> communicationMgrs =
-                new Dictionary<AuraVSApplications, AuraVSCommunicationManager>();
-        private Dictionary<AuraVSApplications, Timer> disconnectionTimers = 
-                new Dictionary<AuraVSApplications, Timer>(); 
+        // The accept, receive and timer callbacks use these maps from different threads at once.
+        private IDictionary<AuraVSApplications, AuraVSCommunicationManager> communicationMgrs =
+                new ConcurrentDictionary<AuraVSApplications, AuraVSCommunicationManager>();
+        private IDictionary<AuraVSApplications, Timer> disconnectionTimers = 
+                new ConcurrentDictionary<AuraVSApplications, Timer>(); 
         private readonly int TIMEOUT_TIME = (int)TimeSpan.FromSeconds(20).TotalMilliseconds;
         /// <summary>
         /// Shared across all server instances and incremented for every sent packet.
