@@ -169,15 +169,18 @@ namespace AuraVSCommunications
                     var commOnCreateReportDelegate = Delegate.CreateDelegate(commOnCreateReport.EventHandlerType, this, createReportMethod);
                     addCreateReportMethod.Invoke(comm, new object[] { commOnCreateReportDelegate });
 
-                    // A component lacking the graphics members leaves
-                    // Communications_ChangeGraphicsQuality null or failing, and SendMessage then
-                    // skips the switch requests.
+                    // A component lacking the graphics method leaves
+                    // Communications_ChangeGraphicsQuality null, and SendMessage then skips the
+                    // switch requests.
                     try
                     {
                         // attempt to hook up the graphics quality events
 
                         var changeGraphicsQuality = type.GetMethod("changeGraphicsQuality", BindingFlags.Instance | BindingFlags.Public);
-                        Communications_ChangeGraphicsQuality = (int quality) => changeGraphicsQuality.Invoke(comm, new object[] { quality } );
+                        if (changeGraphicsQuality != null)
+                        {
+                            Communications_ChangeGraphicsQuality = (int quality) => changeGraphicsQuality.Invoke(comm, new object[] { quality } );
+                        }
 
                         var commOnGraphicsQualityChanged = type.GetEvent("communication_GraphicsQualityChanged");
                         var addGraphicsQualityChangedMethod = commOnGraphicsQualityChanged.GetAddMethod();

@@ -1,5 +1,7 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using AuraVSCommunications;
 using Xunit;
@@ -102,6 +104,26 @@ namespace AuraVSCommunications.Tests
                 "appClosed", "reportGenerated", "reportGenerated", "appClosed",
                 "changeGraphicsQuality|2", "changeGraphicsQuality|1", "changeGraphicsQuality|0"
             }, ((List<string>)console.Calls).Skip(1));
+        }
+
+        [Fact]
+        public void GraphicsRequestsAreSkippedWhenTheConsoleLacksThem()
+        {
+            // A console component of version 2 without changeGraphicsQuality, compiled here.
+            string folder = Path.Combine(Path.GetTempPath(), "ConsoleWithoutGraphics");
+            Directory.CreateDirectory(Path.Combine(folder, "Torranor Energy Suite"));
+            var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters { OutputAssembly = Path.Combine(folder, "NoGraphics.dll") },
+                "[assembly: System.Reflection.AssemblyVersion(\"2.0.0.0\")] namespace Communications { public class clsCommunications {"
+                + " public event System.Action<string> communication_OnError; public event System.Action communication_CloseApp, communication_CreateReport;"
+                + " public event System.Action<string, int> communication_DataReceived; public void initialize(string p, string a, string u, bool f) { } } }");
+            Assert.False(compiled.Errors.HasErrors);
+            File.Copy(compiled.PathToAssembly, Path.Combine(folder, "Torranor Energy Suite", "Communications.dll"), true);
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", folder);
+
+            var channel = Channel("/p:user");
+            channel.ConnectToConsole();
+            channel.SendMessage(AuraVSMessages.SwitchToHighGFX);
         }
     }
 }
