@@ -106,12 +106,17 @@ namespace AuraVSCommunications
                                     log.WriteDebugLine("Client Connected Event was null");
                                 }
                             }
+                            else
+                            {
+                                socket.Close();
+                            }
                         }
                         else
                         {
                             log.WriteDebugLine("Connection buffer is not of the correct size.");
                             socket.Shutdown(SocketShutdown.Both);
                             socket.Disconnect(true);
+                            socket.Close();
                         }
                         // Re-armed after each accept, including a rejected one, so the server
                         // keeps listening.
@@ -198,7 +203,7 @@ namespace AuraVSCommunications
             if (communicationMgrs.TryGetValue(application, out cMgr))
             {
                 // Overwrites any RequestID the caller set.
-                packet.RequestID = requestID++;
+                packet.RequestID = Interlocked.Increment(ref requestID) - 1;
                 cMgr.SendPacketAsync(packet);
                 return true;
             }
@@ -244,10 +249,14 @@ namespace AuraVSCommunications
                 serverSock.Close();
             }
 
-            // Managers are disposed but timers are not, and the dictionaries are not cleared.
+            // Managers and timers are disposed; the dictionaries are not cleared.
             foreach (var c in communicationMgrs)
             {
                 c.Value.Dispose();
+            }
+            foreach (var t in disconnectionTimers)
+            {
+                t.Value.Dispose();
             }
         }
     }
