@@ -32,7 +32,7 @@ namespace AuraVSCommunications
 
         public bool IsConnected()
         {
-            return connected && !shutDown;
+            return !HasCommunicationsBeenShutDown;
         }
 
         /// <summary>
