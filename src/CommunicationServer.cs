@@ -82,15 +82,14 @@ namespace AuraVSCommunications
                                 }
                                 communicationMgrs.Add(result, new AuraVSCommunicationManager(socket, true));
 
-                                Timer disconnectionTimer = null;
                                 TimerCallback tcb = (o =>
                                     {
                                         Disconnect(result);
                                     });
-                                disconnectionTimer = new Timer(tcb);
+                                Timer disconnectionTimer = new Timer(tcb);
                                 // One-shot timer: fires once after TIMEOUT_TIME unless an AWAKE
                                 // packet pushes it back.
-                                disconnectionTimer.Change(TIMEOUT_TIME, -1);
+                                disconnectionTimer.Change(TIMEOUT_TIME, Timeout.Infinite);
                                 disconnectionTimers.Add(result, disconnectionTimer);
 
                                 communicationMgrs[result].ReceivePacketAsync(ReceivePacketAsyncCallback, result);
@@ -147,7 +146,7 @@ namespace AuraVSCommunications
             // Throws if the application is no longer present.
             communicationMgrs[application].Dispose();
             communicationMgrs.Remove(application);
-            disconnectionTimers[application].Change(-1, -1);
+            disconnectionTimers[application].Change(Timeout.Infinite, Timeout.Infinite);
             disconnectionTimers[application].Dispose();
             disconnectionTimers.Remove(application);
             if (ClientDisconnectedEvent != null)
@@ -168,7 +167,7 @@ namespace AuraVSCommunications
                 // if the packet is for us, we just reset the timer and move on..
                 if (packet.AuraPacket.Message == AuraVSMessages.Custom && packet.AuraPacket.Data.StartsWith("AWAKE:"))
                 {
-                    disconnectionTimers[application].Change(TIMEOUT_TIME, -1);
+                    disconnectionTimers[application].Change(TIMEOUT_TIME, Timeout.Infinite);
                 }
                 // otherwise, bubble the event
                 else if (PacketReceivedEvent != null)
@@ -228,7 +227,7 @@ namespace AuraVSCommunications
 
             if (communicationMgrs.ContainsKey(application))
             {
-                var packet = new AuraVSPacket();
+                AuraVSPacket packet;
                 // The result of conversion is ignored; an empty message was already rejected
                 // above.
                 MessageHelpers.ConvertMessageToPacket(message, out packet);
