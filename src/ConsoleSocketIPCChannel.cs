@@ -200,19 +200,19 @@ namespace AuraVSCommunications
                     if (versionNumber == 1)
                     {
                         var commOnDataReceived = type.GetEvent("communication_DataReceived");
-                        var addDataRecievedMethod = commOnDataReceived.GetAddMethod();
+                        var addDataReceivedMethod = commOnDataReceived.GetAddMethod();
                         var dataReceivedMethod = this.GetType().GetMethod("OnDataReceivedV1", BindingFlags.Instance | BindingFlags.NonPublic);
-                        var commOnDateReceivedDelegate = Delegate.CreateDelegate(commOnDataReceived.EventHandlerType, this, dataReceivedMethod);
-                        addDataRecievedMethod.Invoke(comm, new object[] { commOnDateReceivedDelegate });
+                        var commOnDataReceivedDelegate = Delegate.CreateDelegate(commOnDataReceived.EventHandlerType, this, dataReceivedMethod);
+                        addDataReceivedMethod.Invoke(comm, new object[] { commOnDataReceivedDelegate });
                     }
 
                     if (versionNumber > 1)
                     {
                         var commOnDataReceived = type.GetEvent("communication_DataReceived");
-                        var addDataRecievedMethod = commOnDataReceived.GetAddMethod();
+                        var addDataReceivedMethod = commOnDataReceived.GetAddMethod();
                         var dataReceivedMethod = this.GetType().GetMethod("OnDataReceivedV2", BindingFlags.Instance | BindingFlags.NonPublic);
-                        var commOnDateReceivedDelegate = Delegate.CreateDelegate(commOnDataReceived.EventHandlerType, this, dataReceivedMethod);
-                        addDataRecievedMethod.Invoke(comm, new object[] { commOnDateReceivedDelegate });
+                        var commOnDataReceivedDelegate = Delegate.CreateDelegate(commOnDataReceived.EventHandlerType, this, dataReceivedMethod);
+                        addDataReceivedMethod.Invoke(comm, new object[] { commOnDataReceivedDelegate });
 
                         // Initialize
                         var initialize = type.GetMethod("initialize", BindingFlags.Instance | BindingFlags.Public);
