@@ -11,8 +11,6 @@ namespace AuraVSCommunications
         // If that pesky header is there we will parse it away
 		const string DTA_HEADER = "DATA:";
 
-		string inputString = null;
-
 		public void Parse(object inputDta, IDFData<T> dta)
 		{
 			string inputString = inputDta as string;
@@ -35,8 +33,6 @@ namespace AuraVSCommunications
 				SetInvalid(dta);
 				return;
 			}
-
-			this.inputString = inputString;
 
 			// Set valid before parsing; every field failure below calls SetInvalid before
 			// throwing.
